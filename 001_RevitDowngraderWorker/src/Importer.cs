@@ -127,7 +127,7 @@ namespace RevitDowngrader.Worker
                 return _app.NewProjectDocument(tpl);
             }
             Log.Info("Шаблон не найден — пустой метрический проект");
-            return _app.NewProjectDocument(UnitSystem.Imperial);
+            return _app.NewProjectDocument(UnitSystem.Metric);
         }
 
         private void Stamp()

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RevitDowngrader.App
+{
+    public partial class App : Application
+    {
+    }
+}
