@@ -58,8 +58,6 @@ namespace Autodesk.Revit.ApplicationServices
             if (openOptions?.DetachFromCentralOption == DetachFromCentralOption.DetachAndDiscardWorksets) doc.IsWorkshared = false;
             return doc;
         }
-
-        public Document OpenDocumentFile(string fileName) => Document.Open(this, fileName);
     }
 
     public class ControlledApplication

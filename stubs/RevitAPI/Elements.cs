@@ -424,7 +424,6 @@ public class SketchPlane : Element
 {
     internal Plane PlaneValue;
     internal SketchPlane(Document doc) : base(doc, BuiltInCategory.INVALID) { }
-    public Plane GetPlane() => PlaneValue;
     public static SketchPlane Create(Document document, Plane plane)
     {
         var s = new SketchPlane(document) { PlaneValue = plane };

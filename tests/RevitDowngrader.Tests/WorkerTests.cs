@@ -81,6 +81,7 @@ namespace RevitDowngrader.Tests
             Assert.Contains(w0.Params, p => p.Guid == shared.Guid && p.S == "REI 60");
             Assert.Contains(w0.Params, p => p.BuiltIn == "WALL_BASE_CONSTRAINT" && p.RefKind == "Level" && p.RefName == "Этаж 1");
             Assert.Contains(w0.Params, p => p.BuiltIn == "PHASE_CREATED" && p.RefKind == "Phase");
+            Assert.DoesNotContain(w0.Params, p => p.BuiltIn == "WALL_USER_HEIGHT_PARAM");      // вычисляется по верхнему уровню
             Assert.Contains(outer.Params, p => p.Name == SourceModel.ProjectParam && p.S == "НС-1");
             Assert.Contains(md.Floors[0].Params, p => p.Name == SourceModel.MaterialParam && p.RefKind == "Material" && p.RefName == "Кирпич");
 
@@ -152,12 +153,16 @@ namespace RevitDowngrader.Tests
         public void Place_IntoATemplateWithoutDirectShapes()
         {
             string dir = TestEnv.NewDir(), template = Path.Combine(dir, "шаблон.rte"), output = Path.Combine(dir, "house_R2022.rvt");
-            var tdoc = new Application("2022").NewProjectDocument(UnitSystem.Imperial);
+            var tapp = new Application("2022");
+            var tdoc = tapp.NewProjectDocument(UnitSystem.Imperial);
             using (var t = new Transaction(tdoc, "шаблон"))
             {
                 t.Start();
                 ((Material)tdoc.GetElement(Material.Create(tdoc, "Кирпич"))).Color = new Color(1, 2, 3);
                 Level.Create(tdoc, 100).Name = "Старый";
+                var cats = tapp.Create.NewCategorySet();
+                cats.Insert(tdoc.Settings.Categories.get_Item(BuiltInCategory.OST_Walls));
+                tdoc.ParameterBindings.Insert(new InternalDefinition(SourceModel.ProjectParam, new ForgeTypeId("spec:text")), tapp.Create.NewTypeBinding(cats));
                 t.Commit();
             }
             tdoc.SaveAs(template, new SaveAsOptions());
@@ -171,6 +176,8 @@ namespace RevitDowngrader.Tests
             Assert.Empty(All<DirectShape>(doc));
             Assert.Empty(All<FamilyInstance>(doc));
             Assert.Equal((4, 4), (r.Row("Экземпляры семейств").Failed, r.Row("Прочие элементы (DirectShape)").Skipped));
+            Assert.Equal(2, r.Row("Параметры").Native);
+            Assert.Contains("Параметры не созданы: " + SourceModel.ProjectParam, r.Notes);
         }
 
         [Fact]

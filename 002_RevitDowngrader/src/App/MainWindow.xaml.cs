@@ -361,7 +361,7 @@ namespace RevitDowngrader.App
                 if (string.IsNullOrWhiteSpace(o.OutputPath)) { error = "Укажите файл результата."; return null; }
                 // Full paths are compared case-insensitively, so differently written paths to the
                 // same file are still caught before the source is overwritten.
-                if (string.Equals(Path.GetFullPath(o.OutputPath), Path.GetFullPath(o.SourcePath ?? ""), StringComparison.OrdinalIgnoreCase))
+                if (o.SourcePath != "" && string.Equals(Path.GetFullPath(o.OutputPath), Path.GetFullPath(o.SourcePath), StringComparison.OrdinalIgnoreCase))
                 { error = "Файл результата совпадает с исходным — выберите другое имя."; return null; }
             }
             return o;
