@@ -103,7 +103,7 @@ public class Transaction : IDisposable
         return _status = rollBack ? TransactionStatus.RolledBack : TransactionStatus.Committed;
     }
 
-    public TransactionStatus RollBack()
+    private TransactionStatus RollBack()
     {
         if (_status != TransactionStatus.Started) throw new InvalidOperationException("Транзакция не начата.");
         _doc.End(false);

@@ -89,12 +89,12 @@ namespace RevitDowngrader.App.Services
         /// <summary>Манифест модуля (из папки Workers\&lt;год&gt;) с полным путём к сборке — в папку Addins этой версии.</summary>
         private static void Register(int year)
         {
-            string dll = RevitLocator.WorkerPath(year);
-            XDocument x = XDocument.Load(Path.ChangeExtension(dll, ".addin"));
+            string dll = RevitLocator.WorkerPath(year), addin = Path.ChangeExtension(dll, ".addin");
+            XDocument x = XDocument.Load(addin);
             x.Root.Element("AddIn").Element("Assembly").Value = dll;
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Addins", year.ToString());
             Directory.CreateDirectory(dir);
-            x.Save(Path.Combine(dir, Path.GetFileName(Path.ChangeExtension(dll, ".addin"))));
+            x.Save(Path.Combine(dir, Path.GetFileName(addin)));
         }
 
         /// <summary>Итог задания, если файл уже записан целиком; иначе null.</summary>
