@@ -12,7 +12,7 @@ namespace RevitDowngrader.Tests
 {
     /// <summary>
     /// Службы программы, как их соединяет окно: установки Revit 2024 и 2022 во временной Program Files,
-    /// модули в Workers рядом с программой; все переводы — одного проекта (пробная версия под HOME тестов).
+    /// модули в Workers, как их кладёт сборка программы; все переводы — одного проекта (пробная версия под HOME тестов).
     /// </summary>
     public class PipelineTests : IClassFixture<PipelineTests.Installs>
     {
@@ -25,7 +25,6 @@ namespace RevitDowngrader.Tests
                 string pf = TestEnv.NewDir(), prev = Environment.GetEnvironmentVariable("ProgramFiles");
                 TestEnv.InstallRevit(pf, 2022);
                 TestEnv.InstallRevit(pf, 2024);
-                TestEnv.InstallWorkers(2022, 2024);
                 Environment.SetEnvironmentVariable("ProgramFiles", pf);
                 List<RevitInstall> found = RevitLocator.Find();
                 Environment.SetEnvironmentVariable("ProgramFiles", prev);

@@ -49,26 +49,24 @@ namespace RevitDowngrader.Tests
         public void RevitLocator_FindsInstallsUnderProgramFilesAndMarksThoseWithAWorker()
         {
             string pf = TestEnv.NewDir();
-            foreach (int y in new[] { 2022, 2024, 2025 })
+            foreach (int y in new[] { 2021, 2024 })
             {
                 Directory.CreateDirectory(Path.Combine(pf, "Autodesk", "Revit " + y));
                 File.WriteAllText(Path.Combine(pf, "Autodesk", "Revit " + y, "Revit.exe"), "");
             }
             Directory.CreateDirectory(Path.Combine(pf, "Autodesk", "Revit 2023"));   // без Revit.exe
-            string workers = Path.Combine(RevitLocator.ProgramDir, "Workers");
-            if (Directory.Exists(workers)) Directory.Delete(workers, true);
-            TestEnv.InstallWorkers(2022, 2024);
-            Directory.CreateDirectory(Path.Combine(workers, "2025"));                 // папка без модуля
+            string empty = Path.Combine(RevitLocator.ProgramDir, "Workers", "2021");  // папка без модуля
+            Directory.CreateDirectory(empty);
             string prev = Environment.GetEnvironmentVariable("ProgramFiles");
             try
             {
                 Environment.SetEnvironmentVariable("ProgramFiles", pf);
-                Assert.Equal(new[] { 2022, 2024 }, RevitLocator.SupportedYears());
+                Assert.Equal(new[] { 2022, 2023, 2024, 2025 }, RevitLocator.SupportedYears());   // WorkerYears сборки
                 var found = RevitLocator.Find();
-                Assert.Equal(new[] { "Revit 2022:True", "Revit 2024:True", "Revit 2025:False" }, found.Select(i => i + ":" + i.HasWorker));
-                Assert.True(File.Exists(found[0].ExePath));
+                Assert.Equal(new[] { "Revit 2021:False", "Revit 2024:True" }, found.Select(i => i + ":" + i.HasWorker));
+                Assert.True(File.Exists(found[1].ExePath));
             }
-            finally { Environment.SetEnvironmentVariable("ProgramFiles", prev); Directory.Delete(Path.Combine(workers, "2025")); }
+            finally { Environment.SetEnvironmentVariable("ProgramFiles", prev); Directory.Delete(empty); }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Xml.Linq;
-using RevitDowngrader.App.Services;
 using RevitDowngrader.Shared;
 using Xunit;
 
@@ -48,18 +47,6 @@ namespace RevitDowngrader.Tests
         {
             string exe = Path.Combine(ProgramFiles, "Autodesk", "Revit " + year, "Revit.exe");
             return File.Exists(exe) ? exe : InstallRevit(ProgramFiles, year);
-        }
-
-        /// <summary>Сборка модуля в Workers\&lt;год&gt; рядом с программой.</summary>
-        public static void InstallWorkers(params int[] years)
-        {
-            foreach (int y in years)
-            {
-                string dir = Path.GetDirectoryName(RevitLocator.WorkerPath(y));
-                Directory.CreateDirectory(dir);
-                foreach (string name in new[] { "RevitDowngraderWorker.dll", "RevitDowngraderWorker.addin" })
-                    File.Copy(Path.Combine(Out("001_RevitDowngraderWorker"), name), Path.Combine(dir, name), true);
-            }
         }
 
         /// <summary>
