@@ -250,13 +250,18 @@ namespace RevitDowngrader.Worker
                             foreach (Curve c in loop) d.Profile.AddRange(Geo.ToData(c));
                     }
                     d.Mesh = Mesh(w);
+                    // Each wall type is exported once, on the first wall that uses it. The type is
+                    // read before the wall is added and marked only once read, so a wall whose type
+                    // can't be read ends in the catch block alone.
+                    if (!_wallTypes.Contains(Compat.Val(type.Id)))
+                    {
+                        _md.WallTypes.Add(HostType(type, type.Kind == WallKind.Curtain ? "Curtain" : "Basic"));
+                        _wallTypes.Add(Compat.Val(type.Id));
+                    }
                     _md.Walls.Add(d);
                     // This runs after the wall is added, so the set never holds a wall that ended
                     // in the catch block.
                     _nativeWalls.Add(d.Id);
-                    // Each wall type is exported once, on the first wall that uses it.
-                    if (_wallTypes.Add(Compat.Val(type.Id)))
-                        _md.WallTypes.Add(HostType(type, type.Kind == WallKind.Curtain ? "Curtain" : "Basic"));
                 }
                 catch (Exception e)
                 {
@@ -293,9 +298,13 @@ namespace RevitDowngrader.Worker
                         d.Loops.Add(c);
                     }
                     d.Mesh = Mesh(f);
-                    _md.Floors.Add(d);
-                    if (_floorTypes.Add(Compat.Val(t.Id)))
+                    // As with walls, the type is read before the floor is added.
+                    if (!_floorTypes.Contains(Compat.Val(t.Id)))
+                    {
                         _md.FloorTypes.Add(HostType(t, t.IsFoundationSlab ? "Foundation" : "Floor"));
+                        _floorTypes.Add(Compat.Val(t.Id));
+                    }
+                    _md.Floors.Add(d);
                 }
                 catch (Exception e)
                 {
@@ -420,16 +429,19 @@ namespace RevitDowngrader.Worker
                     if (fi.Location is LocationPoint lp) d.Point = Geo.P(lp.Point);
                     if (fi.Location is LocationCurve lcu) d.Curve = Geo.ToDataSingle(lcu.Curve);
                     d.Mesh = Mesh(fi);
-                    _md.Instances.Add(d);
                     // Each family type is exported once, on its first successfully exported
-                    // instance.
-                    if (_familyTypes.Add(Compat.Val(fi.Symbol.Id)))
+                    // instance. The type is read before the instance is added.
+                    if (!_familyTypes.Contains(Compat.Val(fi.Symbol.Id)))
+                    {
                         _md.FamilyTypes.Add(new FamilyTypeData
                         {
                             Id = Compat.Val(fi.Symbol.Id), UniqueId = fi.Symbol.UniqueId,
                             Category = Compat.BicName(fi.Symbol.Category), FamilyName = fam.Name, TypeName = fi.Symbol.Name,
                             Params = _params.Read(fi.Symbol, true),
                         });
+                        _familyTypes.Add(Compat.Val(fi.Symbol.Id));
+                    }
+                    _md.Instances.Add(d);
                 }
                 catch (Exception e)
                 {

@@ -700,13 +700,13 @@ namespace RevitDowngrader.Worker
             Tx("Загрузка семейств", () => { foreach (var t in _md.FamilyTypes) ResolveSymbol(t); });
 
             int mirrored = 0;
-            var failed = Batch("Семейства", _md.Instances, d => { var id = CreateInstance(d); if (id != null && d.Mirrored) mirrored++; return id; }, 45, 65);
+            var failed = Batch("Семейства", _md.Instances, CreateInstance, 45, 65);
             var failedSet = new HashSet<RDG.InstanceData>(failed);
             foreach (var d in _md.Instances)
             {
                 // Every instance that was created counts as mapped or native, according to how its
                 // type was resolved.
-                if (!failedSet.Contains(d)) { if (_symbolStatus.TryGetValue(d.TypeId, out var st) && st == "mapped") row.Mapped++; else row.Native++; }
+                if (!failedSet.Contains(d)) { if (d.Mirrored) mirrored++; if (_symbolStatus.TryGetValue(d.TypeId, out var st) && st == "mapped") row.Mapped++; else row.Native++; }
             }
             Log.Progress(65, "Семейства: запасной перенос " + failed.Count + " шт.");
             if (_job.UseDirectShape && failed.Count > 0)

@@ -74,16 +74,20 @@ namespace RevitDowngrader.Shared {
 
         public MeshReader(string path) {
             _r = new BinaryReader(File.OpenRead(path));
-            if (_r.ReadInt32() != 0x4D474452) // "RDGM"
-                throw new InvalidDataException("meshes.bin: неверный формат");
-            _r.ReadInt32(); // версия
-            // The last 8 bytes hold the table offset written by MeshWriter.Dispose.
-            _r.BaseStream.Seek(-8, SeekOrigin.End);
-            long tableOffset = _r.ReadInt64();
-            _r.BaseStream.Seek(tableOffset, SeekOrigin.Begin);
-            int n = _r.ReadInt32();
-            _offsets = new long[n];
-            for (int i = 0; i < n; i++) _offsets[i] = _r.ReadInt64();
+            // A failed read closes the file here, since no caller gets a reader to dispose.
+            try {
+                if (_r.ReadInt32() != 0x4D474452) // "RDGM"
+                    throw new InvalidDataException("meshes.bin: неверный формат");
+                _r.ReadInt32(); // версия
+                // The last 8 bytes hold the table offset written by MeshWriter.Dispose.
+                _r.BaseStream.Seek(-8, SeekOrigin.End);
+                long tableOffset = _r.ReadInt64();
+                _r.BaseStream.Seek(tableOffset, SeekOrigin.Begin);
+                int n = _r.ReadInt32();
+                _offsets = new long[n];
+                for (int i = 0; i < n; i++) _offsets[i] = _r.ReadInt64();
+            }
+            catch { _r.Dispose(); throw; }
         }
 
         public int Count => _offsets.Length;
