@@ -447,27 +447,27 @@ namespace RevitDowngrader.Worker
 
         private void ImportHostTypes()
         {
-            var basicWall = new FilteredElementCollector(_doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
-            var basicCurtain = basicWall.FirstOrDefault(t => t.Kind == WallKind.Basic);
-            var curtainWall = basicWall.FirstOrDefault(t => t.Kind == WallKind.Curtain);
+            var wallTypes = new FilteredElementCollector(_doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
+            var basicBase = wallTypes.FirstOrDefault(t => t.Kind == WallKind.Basic);
+            var curtainBase = wallTypes.FirstOrDefault(t => t.Kind == WallKind.Curtain);
 
             foreach (var td in _md.WallTypes)
             {
                 var kind = td.Kind == "Curtain" ? WallKind.Curtain : WallKind.Basic;
                 // A template type is reused only if both name and kind match. A source type whose
                 // name is taken by a type of the other kind gets a suffixed copy instead.
-                var existing = basicWall.FirstOrDefault(t => t.Name == td.Name && t.Kind == kind);
+                var existing = wallTypes.FirstOrDefault(t => t.Name == td.Name && t.Kind == kind);
                 try
                 {
                     if (existing == null)
                     {
-                        var baseType = kind == WallKind.Curtain ? curtainWall : basicCurtain;
+                        var baseType = kind == WallKind.Curtain ? curtainBase : basicBase;
                         if (baseType == null) { Log.Warn("Нет базового типа стены для «" + td.Name + "»"); continue; }
                         // The new type is added to the list so the following source types see its
                         // name. For example, if "A" and "A (2)" exist, UniqueTypeName returns "A
                         // (3)".
-                        existing = (WallType)baseType.Duplicate(UniqueTypeName(td.Name, basicWall.Select(t => t.Name)));
-                        basicWall.Add(existing);
+                        existing = (WallType)baseType.Duplicate(UniqueTypeName(td.Name, wallTypes.Select(t => t.Name)));
+                        wallTypes.Add(existing);
                     }
                     // Only basic wall types get layers. Curtain types keep the structure of the
                     // type they were copied from.
@@ -714,10 +714,10 @@ namespace RevitDowngrader.Worker
                 var lost = Batch("Семейства (DirectShape)", failed, d =>
                 {
                     RDG.FamilyTypeData td; _famTypes.TryGetValue(d.TypeId, out td);
-                    string cat = td != null ? td.FamilyName + " : " + td.TypeName : null;
+                    string name = td != null ? td.FamilyName + " : " + td.TypeName : null;
                     // The fallback shape is named and typed "Family : Type". The category comes
                     // from the instance.
-                    var shapeId = CreateShape(d, d.Category, cat, cat, td?.Params);
+                    var shapeId = CreateShape(d, d.Category, name, name, td?.Params);
                     // A wall-hosted shape cannot cut its wall by itself, so an opening is made for
                     // it.
                     if (shapeId != null && d.Placement == "WallHosted") CutHostForShape(d);
