@@ -245,7 +245,7 @@ namespace RevitDowngrader.Worker
                     // A profile is written only for walls that have a sketch.
                     if (sk != null)
                     {
-                        d.Profile = new System.Collections.Generic.List<CurveData>();
+                        d.Profile = new List<CurveData>();
                         foreach (CurveArray loop in sk.Profile)
                             foreach (Curve c in loop) d.Profile.AddRange(Geo.ToData(c));
                     }
@@ -293,7 +293,7 @@ namespace RevitDowngrader.Worker
                     // Each sketch loop is kept as a separate boundary loop.
                     foreach (CurveArray loop in sk.Profile)
                     {
-                        var c = new System.Collections.Generic.List<CurveData>();
+                        var c = new List<CurveData>();
                         foreach (Curve cc in loop) c.AddRange(Geo.ToData(cc));
                         d.Loops.Add(c);
                     }
@@ -372,7 +372,7 @@ namespace RevitDowngrader.Worker
         {
             StatRow row = _res.Row("Экземпляры семейств");
             // The list is materialised so its count can be used for progress reporting.
-            System.Collections.Generic.List<FamilyInstance> all = All<FamilyInstance>().ToList();
+            List<FamilyInstance> all = All<FamilyInstance>().ToList();
             int done = 0;
             foreach (var fi in all)
             {
@@ -479,7 +479,7 @@ namespace RevitDowngrader.Worker
             if (row.Skipped > 0) _md.ExportWarnings.Add($"Неразмещённых помещений пропущено: {row.Skipped}");
 
             // разделители помещений — линии категории OST_RoomSeparationLines
-            System.Collections.Generic.List<Level> levels = All<Level>().OrderBy(l => l.Elevation).ToList();
+            List<Level> levels = All<Level>().OrderBy(l => l.Elevation).ToList();
             foreach (CurveElement ce in new FilteredElementCollector(_doc)
                 .OfCategory(BuiltInCategory.OST_RoomSeparationLines).WhereElementIsNotElementType().OfType<CurveElement>())
             {
@@ -520,7 +520,7 @@ namespace RevitDowngrader.Worker
             StatRow row = _res.Row("Прочие элементы (DirectShape)");
             // This is a snapshot of every non-type, view-independent element. Ids that the earlier
             // steps marked are filtered below.
-            System.Collections.Generic.List<ElementId> ids = new FilteredElementCollector(_doc).WhereElementIsNotElementType()
+            List<ElementId> ids = new FilteredElementCollector(_doc).WhereElementIsNotElementType()
                 .WhereElementIsViewIndependent().ToElementIds().ToList();
             int done = 0, excludedParts = 0;
             foreach (var id in ids)

@@ -66,7 +66,7 @@ namespace RevitDowngrader.Worker
                 _mapping = RDG.Json.Load<List<RDG.FamilyMapEntry>>(_job.MappingPath) ?? new List<RDG.FamilyMapEntry>();
             // ToDictionary throws on duplicate family type ids in model.json.
             _famTypes = _md.FamilyTypes.ToDictionary(t => t.Id);
-            using (var mr = _mr = new RDG.MeshReader(Path.Combine(_job.DataDir, "meshes.bin")))
+            using (_mr = new RDG.MeshReader(Path.Combine(_job.DataDir, "meshes.bin")))
             {
                 Log.Progress(2, "Создание проекта");
                 _doc = CreateDocument();
